@@ -111,11 +111,11 @@ namespace Common
                     sw.Write(content.ToString());
                     sw.Close();
                     sw.Dispose();
+                    return true;
                 }
             }
             catch (Exception e) { string message = e.Message; }
-            // Every path ends here, so the return value is false whether or not the file was
-            // changed.
+            // Only a file that was written gives true; a missing file or a failure gives false.
             return false;
         }
     }

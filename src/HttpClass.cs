@@ -307,8 +307,8 @@ namespace Common
 									string[] array2 = array;
 									foreach (string text in array2)
 									{
-										string key = text.Split('=')[0];
-										string value = text.Split('=')[1];
+										string key = text.Split(new char[] { '=' }, 2)[0];
+										string value = text.Split(new char[] { '=' }, 2)[1];
 										list.Add(new KeyValuePair<string, string>(key, value));
 									}
 									httpContent = new FormUrlEncodedContent(list);
