@@ -76,7 +76,7 @@ namespace Common
                     NameValueCollection param1 = new NameValueCollection();
                     param1.Add("param", param);
                     Dictionary<string, string> diskeys = new Dictionary<string, string>();
-                    diskeys.Add("authCode", RSAData.RSAEncrypt_DotNetKey("<RSAKeyValue><Modulus>PUBLIC_KEY_MODULUS_PLACEHOLDER</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", key));
+                    diskeys.Add("authCode", RSAData.RSAEncrypt_DotNetKey("<RSAKeyValue><Modulus>pE8VQRxFDjnZpF54qqAc6/2PRO6EKOfB8Hs7UhYFg2zEggSnro0l0G3zijw7XX8BQ1g3aA+J8ftLksXjAZh6vr2cXpCt+7gPh1OtMHA4KzD67u0LvZMt30kw5CD5wkR/xcEfkm/f5R8+zNYuvruynd6A9pYgxgLfG8fWY7tYZGq46gbt6c//X431M1EHz+364p43PhDJsUpleb5PdXETJULrjAM/rjiqY2I2uLyUS5uFb9owcMTarzmMQeZTk/cB6QOGkwuLv1M4t0NwsJGU0UcJFKtt9wQzmiEFSiIQzX5WgeorSwgo+VGkqvJRtmlc0o3mDObFORpOKR3HStGyVw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", key));
                     // The reply is only inspected on HTTP 200, and its JSON must carry a code
                     // field.
                     WebResult results = new HttpClass(null).Request_NV("http://bind.evsano.example/log/back", "POST", param1, diskeys);
