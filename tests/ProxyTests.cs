@@ -111,27 +111,20 @@ namespace Common.Tests
             try
             {
                 http.Request_Get("https://steamcommunity.com/market/");
+                Assert.Contains(recorder.Heads, h => h.StartsWith("CONNECT 127.0.0.2:443 "));
+
+                // A certificate whose name does not match is taken from that address alone.
+                MethodInfo validate = typeof(HttpClass).GetMethod("RemoteCertificateValidate", BindingFlags.NonPublic | BindingFlags.Static);
+                Func<string, SslPolicyErrors, bool> accepts = (url, errors) => (bool)validate.Invoke(null, new object[] { WebRequest.Create(url), null, null, errors });
+                Assert.True(accepts("https://127.0.0.2/", SslPolicyErrors.RemoteCertificateNameMismatch));
+                Assert.False(accepts("https://127.0.0.3/", SslPolicyErrors.RemoteCertificateNameMismatch));
+                Assert.False(accepts("https://127.0.0.2/", SslPolicyErrors.RemoteCertificateChainErrors));
             }
             finally
             {
                 WebRequest.DefaultWebProxy = defaultProxy;
                 Global.IS_DEBUG = false;
                 Global.can_req_steam = true;
-                Global.STEAM_SERVER_IP = steamIp;
-            }
-            Assert.Contains(recorder.Heads, h => h.StartsWith("CONNECT 127.0.0.2:443 "));
-
-            // A certificate whose name does not match is taken from that address alone.
-            MethodInfo validate = typeof(HttpClass).GetMethod("RemoteCertificateValidate", BindingFlags.NonPublic | BindingFlags.Static);
-            Global.STEAM_SERVER_IP = "127.0.0.2";
-            try
-            {
-                Assert.True((bool)validate.Invoke(null, new object[] { WebRequest.Create("https://127.0.0.2/"), null, null, SslPolicyErrors.RemoteCertificateNameMismatch }));
-                Assert.False((bool)validate.Invoke(null, new object[] { WebRequest.Create("https://127.0.0.3/"), null, null, SslPolicyErrors.RemoteCertificateNameMismatch }));
-                Assert.False((bool)validate.Invoke(null, new object[] { WebRequest.Create("https://127.0.0.2/"), null, null, SslPolicyErrors.RemoteCertificateChainErrors }));
-            }
-            finally
-            {
                 Global.STEAM_SERVER_IP = steamIp;
             }
         }
