@@ -134,10 +134,9 @@ namespace Common
 
         /// <summary>
         /// Filled with string.Format in this order: {0} the API key, {1} the target steam id, {2}
-        /// that account's trade offer access token. It uses http, while the other Steam API URLs
-        /// here use https.
+        /// that account's trade offer access token. Like the other Steam API URLs here, it uses https.
         /// </summary>
-        public static string STEAM_CHECK_TRADE_URL = "http://api.steampowered.com/IEconService/GetTradeHoldDurations/v1/?key={0}&steamid_target={1}&trade_offer_access_token={2}";
+        public static string STEAM_CHECK_TRADE_URL = "https://api.steampowered.com/IEconService/GetTradeHoldDurations/v1/?key={0}&steamid_target={1}&trade_offer_access_token={2}";
 
 
         /// <summary>

@@ -132,8 +132,8 @@ namespace Common
 			{
 				if (url.StartsWith("https"))
 				{
-					ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(RemoteCertificateValidate));
-					ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+					ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(Delegate.Remove(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(RemoteCertificateValidate)), new RemoteCertificateValidationCallback(RemoteCertificateValidate));
+					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 				}
 				bool flag = method.ToUpper().Equals("GET");
 				if (flag && !string.IsNullOrEmpty(param))
@@ -212,8 +212,9 @@ namespace Common
 				}
 				else if (httpWebResponse.StatusCode == HttpStatusCode.Found)
 				{
-					RequestResult_http(httpWebResponse.Headers["Location"].ToString(), "GET", null, null, resType);
+					webResult = RequestResult_http(httpWebResponse.Headers["Location"].ToString(), "GET", null, null, resType);
 				}
+				httpWebResponse.Close();
 			}
 			catch (WebException ex)
 			{
@@ -260,7 +261,6 @@ namespace Common
 			HttpToSocks5Proxy httpToSocks5Proxy = null;
 			try
 			{
-				param = HttpUtility.UrlDecode(param);
 				bool flag = method.ToUpper().Equals("GET");
 				if (flag && !string.IsNullOrEmpty(param))
 				{
@@ -307,8 +307,8 @@ namespace Common
 									string[] array2 = array;
 									foreach (string text in array2)
 									{
-										string key = text.Split(new char[] { '=' }, 2)[0];
-										string value = text.Split(new char[] { '=' }, 2)[1];
+										string key = HttpUtility.UrlDecode(text.Split(new char[] { '=' }, 2)[0]);
+										string value = HttpUtility.UrlDecode(text.Split(new char[] { '=' }, 2)[1]);
 										list.Add(new KeyValuePair<string, string>(key, value));
 									}
 									httpContent = new FormUrlEncodedContent(list);
@@ -317,6 +317,10 @@ namespace Common
 								{
 									httpContent = new StringContent(param, Encoding.UTF8, "application/x-www-form-urlencoded");
 								}
+							}
+							else
+							{
+								httpContent = new StringContent(param, Encoding.UTF8, header.Value.Split(';')[0].Trim());
 							}
 							httpContent.Headers.ContentType.CharSet = "UTF-8";
 						}
@@ -327,7 +331,7 @@ namespace Common
 					}
 				}
 				httpClient.Timeout = TimeSpan.FromMilliseconds(30000.0);
-				httpResponseMessage = ((!flag && !string.IsNullOrEmpty(param)) ? httpClient.PostAsync(url, httpContent).Result : httpClient.GetAsync(url).Result);
+				httpResponseMessage = httpClient.SendAsync(new HttpRequestMessage(new HttpMethod(method.ToUpper()), url) { Content = flag ? null : httpContent }).Result;
 				if (httpResponseMessage.Headers.Contains("Set-Cookie"))
 				{
 					string text2 = string.Join(",", httpResponseMessage.Headers.GetValues("Set-Cookie").ToArray());
@@ -351,7 +355,7 @@ namespace Common
 					if (httpResponseMessage.Headers.Contains("Location"))
 					{
 						string text3 = httpResponseMessage.Headers.GetValues("Location").ToArray()[0];
-						RequestResult_sock(text3, "GET", null, null, resType);
+						webResult = RequestResult_sock(text3, "GET", null, proxyEn, null, resType);
 					}
 				}
 				else

@@ -25,6 +25,10 @@ namespace Common.Tests
 
             http.Request_Get(server.Url);
             Assert.Contains("sid=abc", server.Headers["Cookie"]);
+
+            WebResult redirected = http.Request_Get(server.Url + "redirect");
+            Assert.Equal(200, redirected.status);
+            Assert.Equal("ok", redirected.content);
         }
 
         [Fact]

@@ -52,9 +52,13 @@ namespace Common.Tests
             WebResult bytes = http.RequestResult_sock(server.Url + "bytes", "GET", "", Socks("secret"), null, HttpResType.Stream);
             Assert.Equal(TestServer.Bytes, bytes.stream);
 
-            http.RequestResult_sock(server.Url, "POST", "{\"a\":1}", Socks("secret"), new Dictionary<string, string> { { HttpClass.CONTENT_TYPE, "application/json" } });
-            Assert.Equal("{\"a\":1}", server.Body);
+            http.RequestResult_sock(server.Url, "POST", "{\"a\":\"1+2%25\"}", Socks("secret"), new Dictionary<string, string> { { HttpClass.CONTENT_TYPE, "application/json" } });
+            Assert.Equal("{\"a\":\"1+2%25\"}", server.Body);
             Assert.Contains("sid=abc", server.Headers["Cookie"]);
+
+            WebResult redirected = http.RequestResult_sock(server.Url + "redirect", "GET", "", Socks("secret"));
+            Assert.Equal(200, redirected.status);
+            Assert.Equal("ok", redirected.content);
         }
 
         [Fact]
@@ -112,6 +116,12 @@ namespace Common.Tests
             {
                 http.Request_Get("https://steamcommunity.com/market/");
                 Assert.Contains(recorder.Heads, h => h.StartsWith("CONNECT 127.0.0.2:443 "));
+
+                // Another https call adds no second certificate callback, and SSL 3.0 stays off.
+                int callbacks = ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length;
+                http.Request_Get("https://steamcommunity.com/market/");
+                Assert.Equal(callbacks, ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length);
+                Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
 
                 // A certificate whose name does not match is taken from that address alone.
                 MethodInfo validate = typeof(HttpClass).GetMethod("RemoteCertificateValidate", BindingFlags.NonPublic | BindingFlags.Static);

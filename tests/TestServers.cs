@@ -16,7 +16,7 @@ namespace Common.Tests
 {
     /// <summary>
     /// An HTTP server on 127.0.0.1 that keeps the last request it saw. /cookie sets a cookie,
-    /// /bytes answers 256 bytes, /missing answers 404, anything else "ok".
+    /// /bytes answers 256 bytes, /missing answers 404, /redirect answers 302 to /, anything else "ok".
     /// </summary>
     public class TestServer : IDisposable
     {
@@ -65,6 +65,10 @@ namespace Common.Tests
                 {
                     context.Response.StatusCode = 404;
                     answer = Encoding.UTF8.GetBytes("not here");
+                }
+                else if (path == "/redirect")
+                {
+                    context.Response.Redirect(Url);
                 }
                 context.Response.OutputStream.Write(answer, 0, answer.Length);
                 context.Response.Close();
