@@ -132,7 +132,8 @@ namespace Common
 			{
 				if (url.StartsWith("https"))
 				{
-					ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(Delegate.Remove(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(RemoteCertificateValidate)), new RemoteCertificateValidationCallback(RemoteCertificateValidate));
+					ServicePointManager.ServerCertificateValidationCallback -= RemoteCertificateValidate;
+					ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(RemoteCertificateValidate));
 					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 				}
 				bool flag = method.ToUpper().Equals("GET");
