@@ -101,7 +101,7 @@ namespace Common
 
 		public WebResult Request_NV(string url, string method, NameValueCollection data = null, Dictionary<string, string> extendsHeader = null)
 		{
-			string param = ((data != null) ? string.Join("&", Array.ConvertAll(data.AllKeys, (string key) => $"{HttpUtility.UrlEncode(key)}={HttpUtility.UrlEncode(data[key])}")) : null);
+			string param = (data != null) ? string.Join("&", Array.ConvertAll(data.AllKeys, (string key) => $"{HttpUtility.UrlEncode(key)}={HttpUtility.UrlEncode(data[key])}")) : null;
 			if (method.ToUpper().Equals("POST"))
 			{
 				if (extendsHeader == null)
@@ -133,11 +133,11 @@ namespace Common
 				if (url.StartsWith("https"))
 				{
 					ServicePointManager.ServerCertificateValidationCallback -= RemoteCertificateValidate;
-					ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(RemoteCertificateValidate));
+					ServicePointManager.ServerCertificateValidationCallback += RemoteCertificateValidate;
 					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 				}
-				bool flag = method.ToUpper().Equals("GET");
-				if (flag && !string.IsNullOrEmpty(param))
+				bool isGet = method.ToUpper().Equals("GET");
+				if (isGet && !string.IsNullOrEmpty(param))
 				{
 					url = url + (url.Contains("?") ? "&" : "?") + param;
 				}
@@ -184,7 +184,7 @@ namespace Common
 				httpWebRequest.ReadWriteTimeout = 30000;
 				httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 				httpWebRequest.CookieContainer = cookieContainer;
-				if (!flag && !string.IsNullOrEmpty(param))
+				if (!isGet && !string.IsNullOrEmpty(param))
 				{
 					byte[] bytes = Encoding.UTF8.GetBytes(param);
 					httpWebRequest.ContentLength = bytes.Length;
@@ -262,8 +262,8 @@ namespace Common
 			HttpToSocks5Proxy httpToSocks5Proxy = null;
 			try
 			{
-				bool flag = method.ToUpper().Equals("GET");
-				if (flag && !string.IsNullOrEmpty(param))
+				bool isGet = method.ToUpper().Equals("GET");
+				if (isGet && !string.IsNullOrEmpty(param))
 				{
 					url = url + (url.Contains("?") ? "&" : "?") + param;
 				}
@@ -303,16 +303,14 @@ namespace Common
 							{
 								try
 								{
-									string[] array = param.Split('&');
-									List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
-									string[] array2 = array;
-									foreach (string text in array2)
+									List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
+									foreach (string pair in param.Split('&'))
 									{
-										string key = HttpUtility.UrlDecode(text.Split(new char[] { '=' }, 2)[0]);
-										string value = HttpUtility.UrlDecode(text.Split(new char[] { '=' }, 2)[1]);
-										list.Add(new KeyValuePair<string, string>(key, value));
+										string key = HttpUtility.UrlDecode(pair.Split(new char[] { '=' }, 2)[0]);
+										string value = HttpUtility.UrlDecode(pair.Split(new char[] { '=' }, 2)[1]);
+										fields.Add(new KeyValuePair<string, string>(key, value));
 									}
-									httpContent = new FormUrlEncodedContent(list);
+									httpContent = new FormUrlEncodedContent(fields);
 								}
 								catch
 								{
@@ -332,12 +330,12 @@ namespace Common
 					}
 				}
 				httpClient.Timeout = TimeSpan.FromMilliseconds(30000.0);
-				httpResponseMessage = httpClient.SendAsync(new HttpRequestMessage(new HttpMethod(method.ToUpper()), url) { Content = flag ? null : httpContent }).Result;
+				httpResponseMessage = httpClient.SendAsync(new HttpRequestMessage(new HttpMethod(method.ToUpper()), url) { Content = isGet ? null : httpContent }).Result;
 				if (httpResponseMessage.Headers.Contains("Set-Cookie"))
 				{
-					string text2 = string.Join(",", httpResponseMessage.Headers.GetValues("Set-Cookie").ToArray());
-					handleCookieLose(cookieContainer, text2, url);
-					webResult.header = text2;
+					string setCookie = string.Join(",", httpResponseMessage.Headers.GetValues("Set-Cookie").ToArray());
+					handleCookieLose(cookieContainer, setCookie, url);
+					webResult.header = setCookie;
 				}
 				if (httpResponseMessage.StatusCode == HttpStatusCode.OK)
 				{
@@ -355,8 +353,8 @@ namespace Common
 				{
 					if (httpResponseMessage.Headers.Contains("Location"))
 					{
-						string text3 = httpResponseMessage.Headers.GetValues("Location").ToArray()[0];
-						webResult = RequestResult_sock(text3, "GET", null, proxyEn, null, resType);
+						string location = httpResponseMessage.Headers.GetValues("Location").ToArray()[0];
+						webResult = RequestResult_sock(location, "GET", null, proxyEn, null, resType);
 					}
 				}
 				else
@@ -388,17 +386,17 @@ namespace Common
 			{
 				using (Stream stream = response.GetResponseStream())
 				{
-					int num = 1024;
-					int num2 = 0;
+					int bufferSize = 1024;
+					int bytesRead = 0;
 					MemoryStream memoryStream = new MemoryStream();
-					byte[] array = new byte[num];
+					byte[] buffer = new byte[bufferSize];
 					do
 					{
-						array = new byte[num];
-						num2 = stream.Read(array, 0, num);
-						memoryStream.Write(array, 0, num2);
+						buffer = new byte[bufferSize];
+						bytesRead = stream.Read(buffer, 0, bufferSize);
+						memoryStream.Write(buffer, 0, bytesRead);
 					}
-					while (num2 > 0);
+					while (bytesRead > 0);
 					return memoryStream.ToArray();
 				}
 			}
@@ -424,47 +422,45 @@ namespace Common
 		{
 			cookieString += ";";
 			cookieString = Regex.Replace(cookieString, "[e|E]xpires=.*?;", "");
-			string[] array = cookieString.Split(new string[1] { "," }, StringSplitOptions.RemoveEmptyEntries);
-			string[] array2 = array;
-			foreach (string arg in array2)
+			foreach (string cookieText in cookieString.Split(new string[1] { "," }, StringSplitOptions.RemoveEmptyEntries))
 			{
-				string[] array3 = arg.Split(new string[1] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-				string text = "";
-				string text2 = "";
-				string text3 = "";
-				string text4 = "";
-				for (int j = 0; j < array3.Length; j++)
+				string[] parts = cookieText.Split(new string[1] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+				string name = "";
+				string value = "";
+				string path = "";
+				string domain = "";
+				for (int j = 0; j < parts.Length; j++)
 				{
-					if (array3[j].Split('=').Length != 2)
+					if (parts[j].Split('=').Length != 2)
 					{
 						continue;
 					}
 					if (j == 0)
 					{
-						text = array3[0].Split('=')[0];
-						text2 = array3[0].Split('=')[1];
+						name = parts[0].Split('=')[0];
+						value = parts[0].Split('=')[1];
 					}
-					else if (array3[j].Split('=')[0].Trim().ToLower().Equals("domain"))
+					else if (parts[j].Split('=')[0].Trim().ToLower().Equals("domain"))
 					{
-						text4 = array3[j].Split('=')[1];
+						domain = parts[j].Split('=')[1];
 					}
-					else if (array3[j].Split('=')[0].Trim().ToLower().Equals("path"))
+					else if (parts[j].Split('=')[0].Trim().ToLower().Equals("path"))
 					{
-						text3 = array3[j].Split('=')[1];
+						path = parts[j].Split('=')[1];
 					}
 				}
-				if (!string.IsNullOrEmpty(text) && !string.IsNullOrEmpty(text2))
+				if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(value))
 				{
 					Uri uri = new Uri(url);
-					if (string.IsNullOrEmpty(text4))
+					if (string.IsNullOrEmpty(domain))
 					{
-						text4 = uri.DnsSafeHost;
+						domain = uri.DnsSafeHost;
 					}
-					if (string.IsNullOrEmpty(text3))
+					if (string.IsNullOrEmpty(path))
 					{
-						text3 = "/";
+						path = "/";
 					}
-					Cookie cookie = new Cookie(text, text2, text3, text4);
+					Cookie cookie = new Cookie(name, value, path, domain);
 					cookieContainer.Add(cookie);
 				}
 			}
