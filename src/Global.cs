@@ -66,28 +66,27 @@ namespace Common
             // The task is neither stored nor awaited, so the call returns at once. Callers cannot
             // see when the upload finishes or whether it worked, and logs sent close together may
             // arrive in any order.
-            System.Threading.Tasks.Task task = System.Threading.Tasks.Task.Run(() =>
+            System.Threading.Tasks.Task.Run(() =>
             {
                 try
                 {
                     // A new key on every call, so no two log uploads share an AES key.
                     string key = AESData.GetRandomAESKey();
                     string param = AESData.AesEncrypt(log, key);
-                    NameValueCollection param1 = new NameValueCollection();
-                    param1.Add("param", param);
-                    Dictionary<string, string> diskeys = new Dictionary<string, string>();
-                    diskeys.Add("authCode", RSAData.RSAEncrypt_DotNetKey("<RSAKeyValue><Modulus>pE8VQRxFDjnZpF54qqAc6/2PRO6EKOfB8Hs7UhYFg2zEggSnro0l0G3zijw7XX8BQ1g3aA+J8ftLksXjAZh6vr2cXpCt+7gPh1OtMHA4KzD67u0LvZMt30kw5CD5wkR/xcEfkm/f5R8+zNYuvruynd6A9pYgxgLfG8fWY7tYZGq46gbt6c//X431M1EHz+364p43PhDJsUpleb5PdXETJULrjAM/rjiqY2I2uLyUS5uFb9owcMTarzmMQeZTk/cB6QOGkwuLv1M4t0NwsJGU0UcJFKtt9wQzmiEFSiIQzX5WgeorSwgo+VGkqvJRtmlc0o3mDObFORpOKR3HStGyVw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", key));
+                    NameValueCollection form = new NameValueCollection();
+                    form.Add("param", param);
+                    Dictionary<string, string> headers = new Dictionary<string, string>();
+                    headers.Add("authCode", RSAData.RSAEncrypt_DotNetKey("<RSAKeyValue><Modulus>pE8VQRxFDjnZpF54qqAc6/2PRO6EKOfB8Hs7UhYFg2zEggSnro0l0G3zijw7XX8BQ1g3aA+J8ftLksXjAZh6vr2cXpCt+7gPh1OtMHA4KzD67u0LvZMt30kw5CD5wkR/xcEfkm/f5R8+zNYuvruynd6A9pYgxgLfG8fWY7tYZGq46gbt6c//X431M1EHz+364p43PhDJsUpleb5PdXETJULrjAM/rjiqY2I2uLyUS5uFb9owcMTarzmMQeZTk/cB6QOGkwuLv1M4t0NwsJGU0UcJFKtt9wQzmiEFSiIQzX5WgeorSwgo+VGkqvJRtmlc0o3mDObFORpOKR3HStGyVw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", key));
                     // The reply is only inspected on HTTP 200, and its JSON must carry a code
                     // field.
-                    WebResult results = new HttpClass(null).Request_NV("http://bind.evsano.example/log/back", "POST", param1, diskeys);
-                    if (results.status == 200)
+                    WebResult result = new HttpClass(null).Request_NV("http://bind.evsano.example/log/back", "POST", form, headers);
+                    if (result.status == 200)
                     {
-                        String content = results.content;
-                        dynamic jss = JsonConvert.DeserializeObject(content);
-                        // jss is dynamic, so a reply without code makes jss.code null and .Value
+                        dynamic reply = JsonConvert.DeserializeObject(result.content);
+                        // reply is dynamic, so a reply without code makes reply.code null and .Value
                         // throws at run time; the catch below absorbs that. A code of 1 leads to
                         // an empty block, so the reply changes nothing either way.
-                        if (jss.code.Value == 1)
+                        if (reply.code.Value == 1)
                         {
 
                         }
