@@ -306,8 +306,9 @@ namespace Common
 									List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
 									foreach (string pair in param.Split('&'))
 									{
-										string key = HttpUtility.UrlDecode(pair.Split(new char[] { '=' }, 2)[0]);
-										string value = HttpUtility.UrlDecode(pair.Split(new char[] { '=' }, 2)[1]);
+										string[] keyValue = pair.Split(new char[] { '=' }, 2);
+										string key = HttpUtility.UrlDecode(keyValue[0]);
+										string value = HttpUtility.UrlDecode(keyValue[1]);
 										fields.Add(new KeyValuePair<string, string>(key, value));
 									}
 									httpContent = new FormUrlEncodedContent(fields);
